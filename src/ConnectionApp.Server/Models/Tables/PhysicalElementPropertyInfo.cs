@@ -1,0 +1,6 @@
+namespace ConnectionApp.Server.Models.Tables
+{
+    public class PhysicalElementPropertyInfo
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ConnectionApp.Server.Models.User
+{
+    public class LoginViewModel
+    {
+        [Required(ErrorMessage = "Username is required")]
+        [RegularExpression(@"^[a-zA-Z0-9]{3,20}$", ErrorMessage = "Username must be between 3 and 20 characters and can contain only letters and numbers.")]
+        public string Username { get; set; } = null!;
+
+        [Required]
+        [DataType(DataType.Password)]
+        public string Password { get; set; } = null!;
+
+        public bool RememberMe { get; set; }
+    }
+}
