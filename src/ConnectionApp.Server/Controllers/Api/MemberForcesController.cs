@@ -18,7 +18,7 @@ namespace ConnectionApp.Server.Controllers.Api
         {
             try
             {
-                var memberForcesCacheKey = new[] { projectId, nameof(MemberForceInfo) }.CombineToString();
+                var memberForcesCacheKey = Utils.CombineToString(projectId, nameof(MemberForceInfo));
                 var memberForcesCacheService = _serviceProvider.GetRequiredService<InMemoryCacheService<string, IEnumerable<MemberForceInfo>>>();
                 memberForcesCacheService.TryGetValue(memberForcesCacheKey, out IEnumerable<MemberForceInfo> cachedMemberForces);
 

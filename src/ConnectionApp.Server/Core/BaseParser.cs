@@ -1,6 +1,5 @@
 namespace ConnectionApp.Server.Core
 {
-    using ConnectionApp.Server.Filters;
     using ConnectionApp.Server.Models.Data;
     using ConnectionApp.Server.Models.Tables;
     using Microsoft.AspNetCore.Http;

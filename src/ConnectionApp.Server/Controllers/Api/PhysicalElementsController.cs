@@ -5,7 +5,6 @@ using ConnectionApp.Server.Models.Tables;
 using ConnectionApp.Server.Models.Data;
 using SqlSugar;
 using ConnectionApp.Server.Models.Api;
-using ConnectionApp.Server.Core.Exceptions;
 
 
 namespace ConnectionApp.Server.Controllers.Api

@@ -1,5 +1,4 @@
 using ConnectionApp.Server.Models.Data;
-using ConnectionApp.Server.Models.Parsers;
 using ConnectionApp.Server.Models.Tables;
 using Microsoft.AspNetCore.Http;
 
