@@ -1,4 +1,8 @@
+using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+
+// PhysicalElementGroups keeps its counters in a static field: no two tests may group at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ConnectionApp.Server.Tests;
 
@@ -8,6 +12,14 @@ namespace ConnectionApp.Server.Tests;
 public class ServerFixture : IDisposable
 {
     public WebApplicationFactory<Program> Factory { get; } = new();
+
+    /// <summary>
+    /// The API's JSON: snake_case names, as Program.cs sets them.
+    /// </summary>
+    public static JsonSerializerOptions Json { get; } = new(JsonSerializerDefaults.Web)
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
+    };
 
     public HttpClient CreateClient() => Factory.CreateClient();
 
