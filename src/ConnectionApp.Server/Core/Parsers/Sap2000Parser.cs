@@ -203,7 +203,7 @@ namespace ConnectionApp.Server.Core
 
         public override async Task<List<AnalyticalElementInfo?>> CreateAnalyticalElements()
         {
-            var analyticalElements = new List<AnalyticalElementInfo?>();
+            analyticalElements.Clear();
 
             foreach (var element in rawBeams)
             {
@@ -233,9 +233,8 @@ namespace ConnectionApp.Server.Core
         public override async Task<List<PhysicalElementInfo?>> CreatePhysicalElements()
         {
 
-            var physicalElements = new List<PhysicalElementInfo?>();
+            physicalElements.Clear();
 
-            var analyticalElements = await CreateAnalyticalElements();
             for (int i = 0; i < analyticalElements.Count; i++)
             {
                 var analyticalElement = analyticalElements[i];
@@ -333,6 +332,28 @@ namespace ConnectionApp.Server.Core
             }
 
             return physicalElements;
+        }
+
+        public override async Task<List<MemberForceInfo>> CreateMemberForces()
+        {
+            memberForces.Clear();
+
+            foreach (var physicalElement in physicalElements)
+            {
+                var analytical = analyticalElements.First(ae => ae.Item == physicalElement.StartAnalytical);
+                foreach (var force in rawForces.Where(rf => rf.Analytical == analytical.Item && rf.StartEnd != "M"))
+                {
+                    force.PhysicalId = physicalElement.Id;
+                    force.Physical = physicalElement.PhysicalElement;
+                    force.AnalyticalId = analytical.Id;
+                    force.Node = force.StartEnd == "S" ? analytical.NodeStart : analytical.NodeEnd;
+                    memberForces.Add(force);
+                }
+            }
+
+            await DataService.CreateMultipleTranAsync(memberForces);
+
+            return memberForces;
         }
 
         private PhysicalElementInfo? FindMainPhysicalElement(List<PhysicalElementInfo?> physicalElements, int node, List<AnalyticalElementInfo?> analyticalElements)
