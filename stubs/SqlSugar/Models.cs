@@ -5,7 +5,7 @@ namespace SqlSugar
 
     public enum InitKeyType { Attribute }
 
-    public enum JoinType { Inner, Left }
+    public enum JoinType { Left }
 
     public enum ConditionalType { Equal }
 

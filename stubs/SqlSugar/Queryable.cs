@@ -96,13 +96,13 @@ namespace SqlSugar
             {
                 var lefts = await new SugarQueryable<T1>(_ado).ToListAsync();
                 var rights = await new SugarQueryable<T2>(_ado).ToListAsync();
-                // A left row without a match meets a right row whose columns are all empty, as SQL's NULLs.
+                // A left join: a left row without a match meets a right row whose columns are all empty, as SQL's NULLs.
                 var empty = (T2)RuntimeHelpers.GetUninitializedObject(typeof(T2));
                 return lefts
                     .SelectMany(left =>
                     {
                         var matches = rights.Where(right => _join(left, right).IsMatch).ToList();
-                        if (matches.Count == 0 && _join(left, empty).JoinType == JoinType.Left)
+                        if (matches.Count == 0)
                         {
                             matches.Add(empty);
                         }
