@@ -87,12 +87,17 @@ namespace SqlSugar
 
         public static EntityInfo Of(Type type) => Cache.GetOrAdd(type, t => new EntityInfo(t));
 
-        public void Fill(object entity, DbDataReader reader)
+        /// <summary>The mapped column of each field of the reader, or null where none is.</summary>
+        public ColumnInfo?[] ColumnsOf(DbDataReader reader) =>
+            Enumerable.Range(0, reader.FieldCount)
+                .Select(i => Columns.FirstOrDefault(c => string.Equals(c.Name, reader.GetName(i), StringComparison.OrdinalIgnoreCase)))
+                .ToArray();
+
+        public void Fill(object entity, DbDataReader reader, ColumnInfo?[] columns)
         {
-            for (int i = 0; i < reader.FieldCount; i++)
+            for (int i = 0; i < columns.Length; i++)
             {
-                var column = Columns.FirstOrDefault(c => string.Equals(c.Name, reader.GetName(i), StringComparison.OrdinalIgnoreCase));
-                column?.SetValue(entity, reader.GetValue(i));
+                columns[i]?.SetValue(entity, reader.GetValue(i));
             }
         }
     }

@@ -48,10 +48,11 @@ namespace SqlSugar
             {
                 var list = new List<T>();
                 using var reader = await command.ExecuteReaderAsync();
+                var columns = _entity.ColumnsOf(reader);
                 while (await reader.ReadAsync())
                 {
                     var row = new T();
-                    _entity.Fill(row, reader);
+                    _entity.Fill(row, reader, columns);
                     list.Add(row);
                 }
 
