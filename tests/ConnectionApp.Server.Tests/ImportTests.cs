@@ -59,7 +59,8 @@ public class ImportTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(3, (await Get<AnalyticalElementInfo[]>($"/api/analyticalelements/project/{projectId}")).Length);
         Assert.Equal(["C-1", "Pc-1"], (await Get<PhysicalElementGroupInfo[]>($"/api/physical-elements/groups/project/{projectId}")).Select(g => g.GroupName));
-        Assert.Equal("Beam", (string?)(await Physical(projectId, 3))["name_physical"]);
+        var beam = await Physical(projectId, 3);
+        Assert.Equal(["Beam", "P", ""], new[] { "name_physical", "start_condition", "end_condition" }.Select(k => (string?)beam[k]));
         var forces = await Forces(projectId);
         Assert.Equal(6, forces.Count);
         Assert.All(forces, f => Assert.False(string.IsNullOrEmpty(f.PhysicalId)));

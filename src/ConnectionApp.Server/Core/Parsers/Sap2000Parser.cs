@@ -294,9 +294,9 @@ namespace ConnectionApp.Server.Core
 
                                 if (allValuesYes)
                                 {
-                                    physicalElement.EndCondition = "P"; //Pinned
+                                    physicalElement.StartCondition = "P"; //Pinned
                                     if (forceCoordinateYes)
-                                        physicalElement.EndCondition = "Pz";
+                                        physicalElement.StartCondition = "Pz";
                                 }
                             }
                         }
