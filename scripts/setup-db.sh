@@ -18,4 +18,6 @@ CREATE DATABASE IF NOT EXISTS connection_app CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS 'connection_app'@'localhost' IDENTIFIED BY 'connection_app';
 GRANT ALL PRIVILEGES ON connection_app.* TO 'connection_app'@'localhost';
 FLUSH PRIVILEGES;
+-- a users table made before the lockout count
+ALTER TABLE IF EXISTS connection_app.users ADD COLUMN IF NOT EXISTS access_failed_count INT NOT NULL DEFAULT 0;
 SQL

@@ -1,5 +1,6 @@
 using ConnectionApp.Server.Core;
 using ConnectionApp.Server.Models.Tables;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -103,6 +104,15 @@ namespace ConnectionApp.Server
                     ValidAudience = builder.Configuration.GetValue<string>("Jwt:Audience"),
                     IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(builder.Configuration.GetValue<string>("Jwt:Key")!))
                 };
+                // the login keeps the token in the accessToken cookie
+                options.Events = new JwtBearerEvents
+                {
+                    OnMessageReceived = context =>
+                    {
+                        context.Token = context.Request.Cookies["accessToken"];
+                        return Task.CompletedTask;
+                    }
+                };
             });
 
             builder.Services.AddCors(options =>
@@ -164,11 +174,11 @@ namespace ConnectionApp.Server
 
             app.UseRequestTimeouts();
 
+            app.UseCors(connectionAppClientOrigin);
+
             app.UseAuthentication();
 
             app.UseAuthorization();
-
-            app.UseCors(connectionAppClientOrigin);
 
             app.MapControllers();
 
@@ -179,7 +189,7 @@ namespace ConnectionApp.Server
         {
             builder.Services.AddTransient<IDataService, DataService>();
 
-            ServiceProvider serviceProvider = builder.Services.BuildServiceProvider();
+            using ServiceProvider serviceProvider = builder.Services.BuildServiceProvider();
 
             IDataService dataService = serviceProvider.GetRequiredService<IDataService>();
 

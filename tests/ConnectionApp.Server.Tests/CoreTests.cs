@@ -11,7 +11,9 @@ public class CoreTests
         var user = new UserInfo { UserName = "alice", Email = "alice@example.com" };
 
         var token = new RefreshToken(user).Create();
+        var again = new RefreshToken(user).Create();
 
+        Assert.NotEqual(Convert.FromBase64String(token)[..16], Convert.FromBase64String(again)[..16]);
         Assert.True(RefreshToken.ValidateToken(token, out var userId));
         Assert.Equal(user.Id, userId);
         Assert.False(RefreshToken.ValidateToken(new RefreshToken(user).Create(-1), out _));
@@ -20,7 +22,7 @@ public class CoreTests
     [Fact]
     public async Task FileSystemWritesReadsAndDeletes()
     {
-        var name = Guid.NewGuid().ToString("N") + ".bin";
+        var name = Path.Combine(Guid.NewGuid().ToString("N"), "data.bin");
 
         await FileSystem.WriteBytesAsync(name, [1, 2, 3]);
         var read = await FileSystem.ReadBytesAsync(name);

@@ -48,6 +48,9 @@ public class ElementsTests(ServerFixture server)
 
         Assert.Equal(HttpStatusCode.Created, (await Send(HttpMethod.Post, url, element)).StatusCode);
         Assert.Equal(HttpStatusCode.Created, (await Send(HttpMethod.Post, url + "/batch", new[] { new AnalyticalElementInfo { ProjectId = projectId, Item = 2 } })).StatusCode);
+        var anonymous = await server.CreateClient(signedIn: false).SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"{url}/project/{projectId}") { Headers = { { "Origin", "http://localhost:5173" } } });
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+        Assert.Equal("http://localhost:5173", anonymous.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Equal("1", (await Get<AnalyticalElementInfo>($"{url}/{element.Id}")).Release["START_Mz"]);
         element.Release = new() { ["END_Mz"] = "-1" };
         Assert.Equal(HttpStatusCode.NoContent, (await Send(HttpMethod.Put, url, element)).StatusCode);
@@ -88,7 +91,7 @@ public class ElementsTests(ServerFixture server)
         var groups = await Get<PhysicalElementGroupInfo[]>($"{url}/groups/project/{projectId}");
         Assert.Equal(["C-1", "Pc-1", "Rb-2"], groups.Select(g => g.GroupName));
         Assert.Equal(groups[1].GroupId, (await Get<PhysicalElementInfo>($"{url}/{beam.Id}")).GroupId);
-        Assert.Equal("Pc-1", (await Get<PhysicalElementGroupInfo[]>($"{url}/groups/physical/{groups[1].GroupId}")).Single().GroupName);
+        Assert.Equal("Pc-1", (await Get<PhysicalElementGroupInfo[]>($"{url}/groups/physical/{beam.Id}")).Single().GroupName);
 
         beam.Profile = "I40";
         Assert.Equal(HttpStatusCode.NoContent, (await Send(HttpMethod.Put, url, beam)).StatusCode);

@@ -24,10 +24,10 @@ public class ExportTests(ServerFixture server)
         using var zip = new ZipArchive(await response.Content.ReadAsStreamAsync());
 
         Assert.Equal("application/zip", response.Content.Headers.ContentType!.MediaType);
-        var elements = Read(zip, "physical_elements.csv").Split('\r', StringSplitOptions.RemoveEmptyEntries);
+        var elements = Read(zip, "physical_elements.csv").Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(4, elements.Length);
         Assert.EndsWith(";Mc-1;", elements.Single(e => e.StartsWith("3;")));
-        Assert.Contains(Read(zip, "forces.csv").Split('\r'), row => row.StartsWith("3;3;1;S;2;") && row.EndsWith(";Mc-1;"));
+        Assert.Contains(Read(zip, "forces.csv").Split("\r\n"), row => row.StartsWith("3;3;1;S;2;") && row.EndsWith(";Mc-1;"));
         var report = Read(zip, "project_report.html");
         Assert.DoesNotMatch(new Regex("#[A-Z_0-9]+#"), report);
         Assert.Contains("5.2 Mc-1", report);
@@ -38,13 +38,14 @@ public class ExportTests(ServerFixture server)
     public async Task XmlModelHasAnObjectPerPhysicalElement()
     {
         var (projectId, _) = await server.ImportAsync("lira");
+        await client.PostAsJsonAsync("/api/physical-elements", new PhysicalElementInfo { ProjectId = projectId, GroupId = "none", PhysicalElement = 9, StartAnalytical = 99 }, ServerFixture.Json);
 
         var file = await client.GetAsync($"/api/export/xml/{projectId}");
         var model = XDocument.Parse(await client.GetStringAsync($"/api/export/xml/text/{projectId}")).Root!;
 
         Assert.Equal("application/xml", file.Content.Headers.ContentType!.MediaType);
         Assert.Equal(XDocument.Load(await file.Content.ReadAsStreamAsync()).ToString(), model.Document!.ToString());
-        Assert.Equal(3, model.Elements("Object").Count());
+        Assert.Equal(4, model.Elements("Object").Count());
         var beam = model.Elements("Object").Single(o => o.Element("UserDefinedAttributes")!.Element("PhysicalElement")!.Value == "3");
         var attributes = beam.Element("UserDefinedAttributes")!;
         Assert.Equal("HI200-5.6-8.5*100", beam.Element("Attributes")!.Attribute("Profile")!.Value);
@@ -87,9 +88,9 @@ public class ExportTests(ServerFixture server)
             Section("Name", "1143", "0.125", "0", "0", "0.0078125"),
         };
 
-        var designations = await ProfileDesignations("staad", sections, "W12X26", "UPN200", "L100X100X10", "PIP1143", "W99X99");
+        var designations = await ProfileDesignations("staad", sections, "W12X26", "UPN200", "L100X100X10", "PIP1143", "CHS1143", "W99X99");
 
-        Assert.Equal(["HI250-7.8125-15.625*125", "UI250-7.8125-15.625-62.5", "L125X125X15.625", "PIP1257.8125", "W99X99"], designations);
+        Assert.Equal(["HI250-7.8125-15.625*125", "UI250-7.8125-15.625-62.5", "L125X125X15.625", "PIP1257.8125", "PIP1257.8125", "W99X99"], designations);
     }
 
     [Fact]
@@ -113,8 +114,8 @@ public class ExportTests(ServerFixture server)
         var rows = new[] { new { Name = "a", Length = "2.5" } };
         var commaRows = new[] { new { Name = "a", Length = "2,5" } };
 
-        Assert.Equal("Name;Length;\ra;2,5;\r", CsvExport.Create(rows, ";"));
-        Assert.Equal("Name,Length,\ra,2.5,\r", CsvExport.Create(commaRows, ","));
+        Assert.Equal("Name;Length;\r\na;2,5;\r\n", CsvExport.Create(rows, ";"));
+        Assert.Equal("Name,Length,\r\na,2.5,\r\n", CsvExport.Create(commaRows, ","));
     }
 
     [Fact]

@@ -63,11 +63,29 @@ public class GroupRulesTests
     }
 
     [Fact]
+    public async Task GroupingsAtTheSameTimeKeepTheirOwnNumbers()
+    {
+        var numbers = Enumerable.Range(1, 1000).ToList();
+        using var start = new Barrier(4);
+
+        var runs = await Task.WhenAll(Enumerable.Range(0, 4).Select(run => Task.Factory.StartNew(() =>
+        {
+            var elements = numbers.Select(i => Element("Column", $"I{run}-{i}")).ToList();
+            var newGroups = new List<PhysicalElementGroupInfo>();
+            start.SignalAndWait();
+            PhysicalElementGroups.Calculate([], newGroups, elements);
+            return GroupNames(elements, newGroups);
+        }, TaskCreationOptions.LongRunning)));
+
+        Assert.All(runs, names => Assert.Equal(numbers.Select(i => $"C-{i}"), names));
+    }
+
+    [Fact]
     public void GroupsAreSortedByNameThenNumber()
     {
-        var groups = new[] { "Rb-2", "Pb-10", "C-1", "Pb-2" }.Select(n => new PhysicalElementGroupInfo { GroupName = n }).ToList();
+        var groups = new[] { "Rb-2", "Mm", "Pb-10", "C-1", "Pb-2" }.Select(n => new PhysicalElementGroupInfo { GroupName = n }).ToList();
 
-        Assert.Equal(["C-1", "Pb-2", "Pb-10", "Rb-2"], Utils.SortGroups(groups).Select(g => g.GroupName));
+        Assert.Equal(["C-1", "Pb-2", "Pb-10", "Rb-2", "Mm"], Utils.SortGroups(groups).Select(g => g.GroupName));
     }
 
     [Fact]

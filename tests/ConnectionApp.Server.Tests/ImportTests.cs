@@ -26,13 +26,32 @@ public class ImportTests(ServerFixture server)
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(5, (await Get<GeometryInfo[]>($"/api/geometries/project/{projectId}")).Length);
-        Assert.Equal(4, (await Get<AnalyticalElementInfo[]>($"/api/analyticalelements/project/{projectId}")).Length);
+        var analyticals = await Get<AnalyticalElementInfo[]>($"/api/analyticalelements/project/{projectId}");
+        Assert.Equal(4, analyticals.Length);
+        Assert.Equal("0", analyticals.Single(a => a.Item == 3).Release["Uy"]);
         var beam = await Physical(projectId, 3);
         Assert.Equal("Beam", (string?)beam["name_physical"]);
         Assert.Equal(["P", "R", "Mc-1"], new[] { "start_condition", "end_condition", "group_name" }.Select(k => (string?)beam[k]));
         var start = (await Forces(projectId)).Single(f => f.Analytical == 3 && f.LoadCase == "1" && f.StartEnd == "S");
         Assert.Equal((-6f, 2, -4f), (start.Fy, start.Node, start.My));
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/api/projects/{projectId}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task LiraImportFindsTheMainBeamAtTheRealEndsOfEachChain()
+    {
+        // Beam 2 goes on from beam 1 the other way round; beam 3 meets them at a right angle, its second element drawn backwards.
+        var (projectId, response) = await server.ImportAsync("lira", new Dictionary<string, string>
+        {
+            ["1-elements.csv"] = "Element;Type;Stiffness;Node;Angel\n1;10;1;1,2;0\n2;10;1;3,2;0\n3;10;1;4,5;0\n4;10;1;2,5;0\n",
+            ["3-block-groups.csv"] = "Physical_element;Items\n1;1\n2;2\n3;3_4\n",
+            ["5-nodes.csv"] = "Node;Coord/X;Coord/Y;Coord/Z;Conn/X;Conn/Y;Conn/Z;Conn/UX;Conn/UY;Conn/UZ;Conn/W\n"
+                + string.Concat(new[] { "1;0;0", "2;3;0", "3;6;0", "4;3;3", "5;3;1,5" }.Select(n => n + ";3;-;-;-;-;-;-;-\n")),
+        });
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(3, (int)(await Physical(projectId, 1))["end_main_physical"]!);
+        Assert.Equal(1, (int)(await Physical(projectId, 3))["end_main_physical"]!);
     }
 
     [Fact]
@@ -60,7 +79,7 @@ public class ImportTests(ServerFixture server)
         Assert.Equal(3, (await Get<AnalyticalElementInfo[]>($"/api/analyticalelements/project/{projectId}")).Length);
         Assert.Equal(["C-1", "Pc-1"], (await Get<PhysicalElementGroupInfo[]>($"/api/physical-elements/groups/project/{projectId}")).Select(g => g.GroupName));
         var beam = await Physical(projectId, 3);
-        Assert.Equal(["Beam", "P", ""], new[] { "name_physical", "start_condition", "end_condition" }.Select(k => (string?)beam[k]));
+        Assert.Equal(["Beam", "", "P"], new[] { "name_physical", "start_condition", "end_condition" }.Select(k => (string?)beam[k]));
         var forces = await Forces(projectId);
         Assert.Equal(6, forces.Count);
         Assert.All(forces, f => Assert.False(string.IsNullOrEmpty(f.PhysicalId)));
@@ -92,6 +111,7 @@ public class ImportTests(ServerFixture server)
         var byGroup = await Get<MemberForceInfo[]>($"/api/member-forces/project/{projectId}/group/C-1");
         var noIndex = await Get<MemberForceInfo[]>($"/api/member-forces/project/{projectId}/group/C-1/no-index");
         var byNode = await Get<MemberForceInfo[]>($"/api/member-forces/project/{projectId}/node/2/loadcase/1");
+        await client.PostAsJsonAsync($"/api/physical-elements/groups/project/{projectId}/change/Pb-9", Array.Empty<int>());
 
         Assert.Equal((1, 5, 12, 5), (page.Page, page.Size, page.TotalEntries, page.Value.Count()));
         Assert.Equal([(3, "S"), (4, "E")], byPhysical.Select(f => (f.Analytical, f.StartEnd)));
@@ -100,5 +120,7 @@ public class ImportTests(ServerFixture server)
         Assert.Equal(4, noIndex.Length);
         Assert.Equal([(1, "E"), (3, "S")], byNode.Select(f => (f.Analytical, f.StartEnd)).Order());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/member-forces/project/{projectId}/group/Zz-9")).StatusCode);
+        Assert.Empty(await Get<MemberForceInfo[]>($"/api/member-forces/project/{projectId}/group/Pb-9"));
+        Assert.Empty(await Get<MemberForceInfo[]>($"/api/member-forces/project/{projectId}/group/Pb-9/no-index"));
     }
 }

@@ -27,6 +27,8 @@ namespace ConnectionApp.Server.Core
         protected readonly List<AnalyticalElementInfo> analyticalElements;
         protected List<PhysicalElementInfo> physicalElements;
         protected readonly List<MemberForceInfo> memberForces;
+        // the start and end nodes of each physical element's sorted chain, by its number
+        protected readonly Dictionary<int, (int Start, int End)> chainEnds;
 
         public abstract Task ParseFiles(List<IFormFile> files);
         public abstract Task<List<AnalyticalElementInfo>> CreateAnalyticalElements();
@@ -50,6 +52,7 @@ namespace ConnectionApp.Server.Core
             analyticalElements = [];
             physicalElements = [];
             memberForces = [];
+            chainEnds = [];
         }
 
         public async Task RemoveAllData(){
@@ -94,6 +97,7 @@ namespace ConnectionApp.Server.Core
         public void ConnectorSearchFromGroups()
         {
             physicalElements.Clear();
+            chainEnds.Clear();
             for (int i = 0; i < rawBlockGroups.Count; i++){
                 var block = rawBlockGroups[i];
                 var itemsAll = block["Items"]
@@ -189,6 +193,7 @@ namespace ConnectionApp.Server.Core
                         EndAnalytical = sortedAnalyticals.Last().Item,
                         AllAnalyticals = [.. itemsAll]
                     });
+                    chainEnds[ParseInt(block["Physical_element"])] = (sortedAnalyticals.First().NodeStart, sortedAnalyticals.Last().NodeEnd);
                 }
             }
 
@@ -199,8 +204,8 @@ namespace ConnectionApp.Server.Core
 
                 if (startAnalyticalElement != null && endAnalyticalElement != null)
                 {
-                    var startNode = rawNodes.FirstOrDefault(n => n.Node == startAnalyticalElement.NodeStart);
-                    var endNode = rawNodes.FirstOrDefault(n => n.Node == endAnalyticalElement.NodeEnd);
+                    var startNode = rawNodes.FirstOrDefault(n => n.Node == chainEnds[physicalElement.PhysicalElement].Start);
+                    var endNode = rawNodes.FirstOrDefault(n => n.Node == chainEnds[physicalElement.PhysicalElement].End);
 
                     if (startNode != null && endNode != null)
                     {
@@ -236,7 +241,7 @@ namespace ConnectionApp.Server.Core
                                             var candidateDirection = GetBeamDirection(candidate);
                                             var dotProduct = Vector3.Dot(ourDirection, candidateDirection);
 
-                                            return dotProduct < 0.9f;
+                                            return Math.Abs(dotProduct) < 0.9f;
                                         });
 
                                     if (mainBeamConnected == null)
@@ -286,7 +291,7 @@ namespace ConnectionApp.Server.Core
                                             var candidateDirection = GetBeamDirection(candidate);
                                             var dotProduct = Vector3.Dot(ourDirection, candidateDirection);
 
-                                            return dotProduct < 0.9f;
+                                            return Math.Abs(dotProduct) < 0.9f;
                                         });
 
                                     if (mainBeamConnected == null)
@@ -326,8 +331,8 @@ namespace ConnectionApp.Server.Core
             if (startAnalytical == null || endAnalytical == null)
                 return new Vector3(1, 0, 0); // Default direction
 
-            var startGeom = geometries.FirstOrDefault(g => g.Node == startAnalytical.NodeStart);
-            var endGeom = geometries.FirstOrDefault(g => g.Node == endAnalytical.NodeEnd);
+            var startGeom = geometries.FirstOrDefault(g => g.Node == chainEnds[beam.PhysicalElement].Start);
+            var endGeom = geometries.FirstOrDefault(g => g.Node == chainEnds[beam.PhysicalElement].End);
 
             if (startGeom == null || endGeom == null)
                 return new Vector3(1, 0, 0);

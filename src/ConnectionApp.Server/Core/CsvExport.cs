@@ -25,7 +25,7 @@ public class CsvExport
                 builder.Append(devider);
             }
 
-            builder.Append('\r');
+            builder.Append("\r\n");
 
             // Перебираем каждый элемент коллекции
             foreach (var item in data)
@@ -52,7 +52,7 @@ public class CsvExport
                     builder.Append(devider);
                 }
 
-                builder.Append('\r');
+                builder.Append("\r\n");
             }
         }
 

@@ -96,9 +96,9 @@ namespace ConnectionApp.Server.Core
         /// <inheritdoc />
         public async Task<T> CreateAsync<T>(T entity) where T : class, new()
         {
-            using (Connection)
+            using (var _db = Connection)
             {
-                return await Connection.Insertable(entity).ExecuteReturnEntityAsync();
+                return await _db.Insertable(entity).ExecuteReturnEntityAsync();
             }
         }
 

@@ -13,7 +13,7 @@ namespace ConnectionApp.Server.Core
             try
             {
                 // Создаем директорию, если не существует
-                CreateDirectoryIfNotExists(rootDir);
+                CreateDirectoryIfNotExists(Path.GetDirectoryName(fullPath)!);
 
                 // Записываем байты в файл
                 await File.WriteAllBytesAsync(fullPath, byteArray);
@@ -21,6 +21,7 @@ namespace ConnectionApp.Server.Core
             {
                 // Обработка ошибок
                 Console.WriteLine("Произошла ошибка при записи в файл: " + ex.Message);
+                throw;
             }
         }
 
@@ -44,7 +45,7 @@ namespace ConnectionApp.Server.Core
             {
                 // Обработка ошибок
                 Console.WriteLine("Произошла ошибка при чтении файла: " + ex.Message);
-                return new byte[0];
+                throw;
             }
         }
 

@@ -231,7 +231,7 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
         {
             var angle = rawAngles.Find(ba => ba.Item == element.Item);
             
-            var rel = FindDicInListByKey(rawReleases,"Frame",element.Item.ToString());
+            var rel = FindDicInListByKey(rawReleases,"Element",element.Item.ToString());
             var releaseValues = rel ?? new Dictionary<string, string>();
 
             analyticalElements.Add(new AnalyticalElementInfo
@@ -284,8 +284,7 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
                 }
                 else
                 {
-                    var beam = rawBeams.FirstOrDefault(b => b.Item == physicalElement.StartAnalytical);
-                    var nodeId = beam.NodeA;
+                    var nodeId = chainEnds[physicalElement.PhysicalElement].Start;
 
                     var node = rawNodes.FirstOrDefault(n => n.Node == nodeId);
 
@@ -329,8 +328,7 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
                     }
                     else
                     {
-                        var beam = rawBeams.FirstOrDefault(b => b.Item == physicalElement.EndAnalytical);
-                        var nodeIdEnd = beam.NodeB;
+                        var nodeIdEnd = chainEnds[physicalElement.PhysicalElement].End;
 
                         var node = rawNodes.FirstOrDefault(n => n.Node == nodeIdEnd);
 

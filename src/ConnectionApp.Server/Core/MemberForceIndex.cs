@@ -137,7 +137,7 @@ public class MemberForceIndex
 
         var propertyToProcessHashSet = new HashSet<PropertyInfo>(
             propertyToProcess
-                .Where(x => filteredForcesArray.Select(y => GetValueOrZero(x, y)).Any(z => Math.Abs(z) > 1))
+                .Where(x => filteredForcesArray.Select(y => GetValueOrZero(x, y)).Any(z => Math.Abs(z) >= 1))
         );
 
         var filteredForcesLength = filteredForcesArray.Length;

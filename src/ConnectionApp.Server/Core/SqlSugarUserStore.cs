@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Identity;
 
 namespace ConnectionApp.Server.Core
 {
-    public class SqlSugarUserStore : IUserStore<UserInfo>, IUserPasswordStore<UserInfo>
+    public class SqlSugarUserStore : IUserStore<UserInfo>, IUserPasswordStore<UserInfo>, IUserLockoutStore<UserInfo>
     {
         private readonly IDataService dataService;
 
@@ -82,6 +82,44 @@ namespace ConnectionApp.Server.Core
         public Task<bool> HasPasswordAsync(UserInfo user, CancellationToken cancellationToken)
         {
             return Task.FromResult(!string.IsNullOrEmpty(user.PasswordHash));
+        }
+
+        public Task<DateTimeOffset?> GetLockoutEndDateAsync(UserInfo user, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(user.LockoutEnd);
+        }
+
+        public Task SetLockoutEndDateAsync(UserInfo user, DateTimeOffset? lockoutEnd, CancellationToken cancellationToken)
+        {
+            user.LockoutEnd = lockoutEnd;
+            return Task.CompletedTask;
+        }
+
+        public Task<int> IncrementAccessFailedCountAsync(UserInfo user, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(++user.AccessFailedCount);
+        }
+
+        public Task ResetAccessFailedCountAsync(UserInfo user, CancellationToken cancellationToken)
+        {
+            user.AccessFailedCount = 0;
+            return Task.CompletedTask;
+        }
+
+        public Task<int> GetAccessFailedCountAsync(UserInfo user, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(user.AccessFailedCount);
+        }
+
+        public Task<bool> GetLockoutEnabledAsync(UserInfo user, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(user.LockoutEnabled);
+        }
+
+        public Task SetLockoutEnabledAsync(UserInfo user, bool enabled, CancellationToken cancellationToken)
+        {
+            user.LockoutEnabled = enabled;
+            return Task.CompletedTask;
         }
 
         public void Dispose()

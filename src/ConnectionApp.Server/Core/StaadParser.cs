@@ -328,13 +328,13 @@ namespace ConnectionApp.Server.Core
                 if (physicalElement.StartMainName != "")
                 {
                     var startAE = analyticalElements.First(ae => ae.Item == physicalElement.StartAnalytical);
-                    physicalElement.StartCondition = GetReleaseCondition(startAE.Release, "START");
+                    physicalElement.StartCondition = GetReleaseCondition(startAE.Release, startAE.NodeStart == chainEnds[physicalElement.PhysicalElement].Start ? "START" : "END");
                 }
 
                 if (physicalElement.EndMainName != "")
                 {
                     var endAE = analyticalElements.First(ae => ae.Item == physicalElement.EndAnalytical);
-                    physicalElement.EndCondition = GetReleaseCondition(endAE.Release, "END");
+                    physicalElement.EndCondition = GetReleaseCondition(endAE.Release, endAE.NodeEnd == chainEnds[physicalElement.PhysicalElement].End ? "END" : "START");
                 }
             }
         }

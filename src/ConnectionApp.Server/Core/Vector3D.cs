@@ -48,7 +48,7 @@ namespace ConnectionApp.Server.Core
                     groupedItems.Add(parts[0], []);
                 }
 
-                if (int.TryParse(parts[1], out int subGroup) && !groupedItems[parts[0]].Contains(subGroup))
+                if (parts.Length > 1 && int.TryParse(parts[1], out int subGroup) && !groupedItems[parts[0]].Contains(subGroup))
                 {
                     groupedItems[parts[0]].Add(subGroup);
                 }
@@ -66,6 +66,8 @@ namespace ConnectionApp.Server.Core
                     }
                 }
             }
+            // a group whose name is not {name}-{number} comes last, in the order given
+            sortedGroups.AddRange(unsortedGroups.Except(sortedGroups));
 
             return sortedGroups;
         }

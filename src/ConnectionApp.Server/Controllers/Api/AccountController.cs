@@ -1,11 +1,13 @@
 using ConnectionApp.Server.Core;
 using ConnectionApp.Server.Models.Tables;
 using ConnectionApp.Server.Models.User;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 
 namespace ConnectionApp.Server.Controllers.Api
 {
+    [AllowAnonymous]
     [Route("api/[controller]")]
     public class AccountController : BaseController<AccountController>
     {
@@ -41,7 +43,7 @@ namespace ConnectionApp.Server.Controllers.Api
                 }
 
 
-                var result = await _signInManager.PasswordSignInAsync(user, model.Password, model.RememberMe, lockoutOnFailure: false);
+                var result = await _signInManager.PasswordSignInAsync(user, model.Password, model.RememberMe, lockoutOnFailure: true);
                 if (result.Succeeded)
                 {
                     CreateAccessToken(user);
@@ -75,7 +77,7 @@ namespace ConnectionApp.Server.Controllers.Api
                     Email = model.Email ?? string.Empty,
                     PhoneNumber = string.Empty,
                     LockoutEnd = new DateTimeOffset?(new DateTimeOffset()),
-                    LockoutEnabled = false
+                    LockoutEnabled = true
                 };
                 user.NormalizedUserName = !string.IsNullOrEmpty(user.UserName) ? user.UserName.ToUpperInvariant() : string.Empty;
                 user.NormalizedEmail = !string.IsNullOrEmpty(user.Email) ? user.Email.ToUpperInvariant() : string.Empty;

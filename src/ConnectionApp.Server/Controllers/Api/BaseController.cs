@@ -1,5 +1,6 @@
 using ConnectionApp.Server.Core;
 using ConnectionApp.Server.Models.Tables;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
@@ -14,6 +15,7 @@ using System.Text;
 namespace ConnectionApp.Server.Controllers.Api
 {
     [ApiController]
+    [Authorize]
     public abstract class BaseController<TController> : ControllerBase
     {
         protected readonly ILogger<TController> Logger;
@@ -67,9 +69,9 @@ namespace ConnectionApp.Server.Controllers.Api
         {
             return new CookieOptions
             {
-                HttpOnly = false,
-                Secure = false,
-                SameSite = SameSiteMode.Unspecified,
+                HttpOnly = true,
+                Secure = true,
+                SameSite = SameSiteMode.Strict,
                 Expires = DateTime.UtcNow.AddMinutes(1440) // 24 hours from now
             };
         }

@@ -1,6 +1,7 @@
 using ConnectionApp.Server.Core;
 using ConnectionApp.Server.Models.Tables;
 using Microsoft.AspNetCore.Mvc;
+using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using System.Xml.Linq;
@@ -85,13 +86,13 @@ public class ExportController : BaseController<ExportController>
                    
                     // Загрузка картинок
                     string imagesPathFull = Path.Combine(Directory.GetCurrentDirectory(), resourceBasePath, imagesPath, templateFolderName);
-                    var imageFiles = Directory.GetFiles(imagesPathFull);
+                    var imageFiles = Directory.GetFiles(imagesPathFull).Order().ToArray();
 
                     for (int i = 0; i < imageFiles.Length; i++)
                     {
                         string imgPath = imageFiles[i];
                         var imgData = System.IO.File.ReadAllBytes(imgPath);
-                        htmlContent = htmlContent.Replace($"#IMAGE_0{i + 1}#", $"data:image/png;base64,{Convert.ToBase64String(imgData)}");
+                        htmlContent = htmlContent.Replace($"#IMAGE_{i + 1:00}#", $"data:image/png;base64,{Convert.ToBase64String(imgData)}");
                     }
 
                     // --- 4. Получаем данные ---
@@ -106,7 +107,7 @@ public class ExportController : BaseController<ExportController>
                         groupsResult = (await DataService.GetByColumnValueAsync<PhysicalElementGroupInfo>("project_id", projectId)).ToList();
                         groupsResult = groupsResult
                             .OrderBy(g => g.GroupName.Split('-')[0])
-                            .ThenBy(g => int.Parse(g.GroupName.Split('-')[1])).ToList();
+                            .ThenBy(g => int.TryParse(g.GroupName.Split('-').ElementAtOrDefault(1), out var number) ? number : 0).ToList();
                     });
 
                     // --- Параллельная задача 2: Физические элементы ---
@@ -375,7 +376,7 @@ public class ExportController : BaseController<ExportController>
         bool isTEE = lower.Contains("tee");
 
         // Группа "C"/"UP" – швеллеры.
-        bool isC = (lower.Contains("c") || lower.Contains("up"));
+        bool isC = !isPIP && (lower.Contains("c") || lower.Contains("up"));
 
         // Группа такая, что в профиле содержится буква "L" (uppercase след.) – обрабатывается как уголок.
         bool isL = (profile.IndexOf("L", StringComparison.OrdinalIgnoreCase) >= 0);
@@ -485,10 +486,10 @@ public class ExportController : BaseController<ExportController>
         }
 
         // (4) Вытаскиваем из matchingDict числовые поля Depth, Tw, Tf, Width.
-        var depth = Convert.ToDouble(matchingDict.ContainsKey("Depth") ? matchingDict["Depth"].Replace(",", ".") : "0") * 1000; // converting from m to mm
-        var tw = Convert.ToDouble(matchingDict.ContainsKey("Tw") ? matchingDict["Tw"].Replace(",", ".") : "0") * 1000;
-        var width = Convert.ToDouble(matchingDict.ContainsKey("Width") ? matchingDict["Width"].Replace(",", ".") : "0") * 1000;
-        var tf = Convert.ToDouble(matchingDict.ContainsKey("Tf") ? matchingDict["Tf"].Replace(",", ".") : "0") * 1000;
+        var depth = Convert.ToDouble(matchingDict.ContainsKey("Depth") ? matchingDict["Depth"].Replace(",", ".") : "0", CultureInfo.InvariantCulture) * 1000; // converting from m to mm
+        var tw = Convert.ToDouble(matchingDict.ContainsKey("Tw") ? matchingDict["Tw"].Replace(",", ".") : "0", CultureInfo.InvariantCulture) * 1000;
+        var width = Convert.ToDouble(matchingDict.ContainsKey("Width") ? matchingDict["Width"].Replace(",", ".") : "0", CultureInfo.InvariantCulture) * 1000;
+        var tf = Convert.ToDouble(matchingDict.ContainsKey("Tf") ? matchingDict["Tf"].Replace(",", ".") : "0", CultureInfo.InvariantCulture) * 1000;
 
         // (5) Строим строку формата в зависимости от типа.
         // Для профилей TEE
@@ -584,7 +585,7 @@ public class ExportController : BaseController<ExportController>
             var dbGroups = await DataService.GetByColumnValueAsync<PhysicalElementGroupInfo>("project_id", id);
             groupsResult = dbGroups
                 .OrderBy(g => g.GroupName.Split('-')[0])
-                .ThenBy(g => int.Parse(g.GroupName.Split('-')[1])).ToList();
+                .ThenBy(g => int.TryParse(g.GroupName.Split('-').ElementAtOrDefault(1), out var number) ? number : 0).ToList();
         });
 
         // --- Параллельная задача 2: Физические элементы ---
@@ -720,7 +721,7 @@ public class ExportController : BaseController<ExportController>
                                 new XAttribute("Dy", "0"),
                                 new XAttribute("Dz", "0"))),
                         new XElement("DeformingData",
-                            new XAttribute("Angle", anlStart.BetaAngle),
+                            new XAttribute("Angle", anlStart?.BetaAngle ?? 0),
                             new XAttribute("Angle2", "0"),
                             new XAttribute("Cambering", "0"),
                             new XAttribute("Shortening", "0")),

@@ -33,7 +33,7 @@ namespace ConnectionApp.Server.Controllers.Api
             catch (System.Exception ex)
             {
                 LogError(ex, "Error getting all member forces");
-                return new List<MemberForceInfo>();
+                throw;
             }
         }
 
@@ -69,6 +69,10 @@ namespace ConnectionApp.Server.Controllers.Api
             try
             {
                 var physicalElement = await DataService.GetByIdAsync<PhysicalElementInfo>(physicalId);
+                if (physicalElement == null)
+                {
+                    return NotFound();
+                }
                 var memberForces = await LoadOrGetFromCache(physicalElement.ProjectId);
                 memberForces = MemberForceIndex.Calculate(memberForces, physicalElement, false).ToList();
                 return memberForces;
@@ -100,7 +104,7 @@ namespace ConnectionApp.Server.Controllers.Api
                 });
                 var physicalList = physicals
                 .ToList();
-                var memberForces = await LoadOrGetFromCache(physicalList[0].ProjectId);
+                var memberForces = await LoadOrGetFromCache(projectId);
 
                 return MemberForceIndex.Calculate(memberForces, physicalList, true).ToList();
             }
@@ -132,7 +136,7 @@ namespace ConnectionApp.Server.Controllers.Api
                 var physicalList = physicals
                 .ToList();
                 var physicalIds = physicalList.Select(i => i.PhysicalElement).ToList();
-                var memberForces = await LoadOrGetFromCache(physicalList[0].ProjectId);
+                var memberForces = await LoadOrGetFromCache(projectId);
                 var results = memberForces
                 .Where(mf => physicalIds.Contains(mf.Physical))
                 .Distinct()

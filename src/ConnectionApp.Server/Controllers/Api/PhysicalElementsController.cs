@@ -197,7 +197,8 @@ namespace ConnectionApp.Server.Controllers.Api
             LogInformation($"Getting all physical element groups of physical with ID {id}");
             try
             {
-                var physicalElementGroups = await DataService.GetByColumnValueAsync<PhysicalElementGroupInfo>("group_id", id);
+                var physicalElement = await DataService.GetByIdAsync<PhysicalElementInfo>(id);
+                var physicalElementGroups = await DataService.GetByColumnValueAsync<PhysicalElementGroupInfo>("group_id", physicalElement?.GroupId ?? string.Empty);
                 return Ok(Core.Utils.SortGroups(physicalElementGroups.ToList()));
             }
             catch (Exception ex)

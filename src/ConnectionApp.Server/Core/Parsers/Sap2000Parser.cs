@@ -159,17 +159,15 @@ namespace ConnectionApp.Server.Core
                 var csvReader = new CsvReader();
                 var csvData = await csvReader.ReadAsync(file, new List<int> { 0, 2 });
 
-                int[] stations = csvData.Data.Select(d => ParseInt(d["Station"])).ToArray();
-                int minStation = stations.Min();
-                int maxStation = stations.Max();
+                var stations = csvData.Data.ToLookup(d => d["Frame"], d => ParseFloat(d["Station"]));
 
                 foreach (var force in csvData.Data)
                 {
                     var startEnd = "M";
-                    var nsInt = ParseInt(force["NS"]);
-                    if (nsInt == minStation)
+                    var station = ParseFloat(force["Station"]);
+                    if (station == stations[force["Frame"]].Min())
                         startEnd = "S";
-                    else if (nsInt == maxStation)
+                    else if (station == stations[force["Frame"]].Max())
                         startEnd = "E";
                     else
                         startEnd = "M";
@@ -282,15 +280,13 @@ namespace ConnectionApp.Server.Core
                             physicalElement.StartMainName = startMainPhysicalElement.NamePhysical;
                             physicalElement.StartMainProfile = startMainPhysicalElement.Profile;
 
-                            var releaseDic = rawReleases.FirstOrDefault(r => r.ContainsKey("Frame") && r["Frame"] == physicalElement.StartMainPhysical.ToString());
+                            var releaseDic = rawReleases.FirstOrDefault(r => r.ContainsKey("Frame") && r["Frame"] == physicalElement.StartAnalytical.ToString());
                             if (releaseDic != null)
                             {
                                 bool allValuesYes = (releaseDic.ContainsKey("M2I") && releaseDic["M2I"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M3I") && releaseDic["M3I"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M2J") && releaseDic["M2J"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M3J") && releaseDic["M3J"] == "Yes");
+                                                    (releaseDic.ContainsKey("M3I") && releaseDic["M3I"] == "Yes");
 
-                                bool forceCoordinateYes = (releaseDic.ContainsKey("PI") && releaseDic["PI"] == "Yes") || (releaseDic.ContainsKey("PJ") && releaseDic["PJ"] == "Yes");
+                                bool forceCoordinateYes = releaseDic.ContainsKey("PI") && releaseDic["PI"] == "Yes";
 
                                 if (allValuesYes)
                                 {
@@ -308,15 +304,13 @@ namespace ConnectionApp.Server.Core
                             physicalElement.EndMainName = endMainPhysicalElement.NamePhysical;
                             physicalElement.EndMainProfile = endMainPhysicalElement.Profile;
 
-                            var releaseDic = rawReleases.FirstOrDefault(r => r.ContainsKey("Frame") && r["Frame"] == physicalElement.EndMainPhysical.ToString());
+                            var releaseDic = rawReleases.FirstOrDefault(r => r.ContainsKey("Frame") && r["Frame"] == physicalElement.EndAnalytical.ToString());
                             if (releaseDic != null)
                             {
-                                bool allValuesYes = (releaseDic.ContainsKey("M2I") && releaseDic["M2I"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M3I") && releaseDic["M3I"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M2J") && releaseDic["M2J"] == "Yes") ||
+                                bool allValuesYes = (releaseDic.ContainsKey("M2J") && releaseDic["M2J"] == "Yes") ||
                                                     (releaseDic.ContainsKey("M3J") && releaseDic["M3J"] == "Yes");
 
-                                bool forceCoordinateYes = (releaseDic.ContainsKey("PI") && releaseDic["PI"] == "Yes") || (releaseDic.ContainsKey("PJ") && releaseDic["PJ"] == "Yes");
+                                bool forceCoordinateYes = releaseDic.ContainsKey("PJ") && releaseDic["PJ"] == "Yes";
 
                                 if (allValuesYes)
                                 {

@@ -39,5 +39,8 @@ namespace ConnectionApp.Server.Models.Tables
 
         [SugarColumn(ColumnName = "lockout_enabled")]
         public bool LockoutEnabled { get; set; }
+
+        [SugarColumn(ColumnName = "access_failed_count")]
+        public int AccessFailedCount { get; set; }
     }
 }
