@@ -63,9 +63,9 @@ namespace ConnectionApp.Server.Core
             await DataService.DeleteByColumnValueAsync<PhysicalElementGroupInfo>("project_id", projectId);
 
             var cacheKey = Utils.CombineToString(projectId, nameof(MemberForceInfo));
-            InMemoryCacheService<string, IEnumerable<MemberForceInfo>> memeryCache =
+            InMemoryCacheService<string, IEnumerable<MemberForceInfo>> memoryCache =
                 serviceProvider.GetRequiredService<InMemoryCacheService<string, IEnumerable<MemberForceInfo>>>();
-            memeryCache.Remove(cacheKey);
+            memoryCache.Remove(cacheKey);
         }
 
         public async Task CreateAllData(){

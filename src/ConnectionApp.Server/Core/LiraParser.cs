@@ -265,12 +265,12 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
         {
             if (physicalElement.StartMainName != "")
             {
-                var starRelease = rawReleases.Where(r =>
+                var startRelease = rawReleases.Where(r =>
                     r.ContainsKey("Element") && r["Element"] == physicalElement.StartAnalytical.ToString());
 
-                if (starRelease is { } && starRelease.Count() > 0)
+                if (startRelease is { } && startRelease.Count() > 0)
                 {
-                    var dicStart = starRelease.First();
+                    var dicStart = startRelease.First();
                     if (dicStart.ContainsKey("Uy") && dicStart.ContainsKey("Uz"))
                     {
                         var uy = dicStart["Uy"];
@@ -359,17 +359,17 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
         foreach (var physicalElement in physicalElements)
         {
             // Computing the first and last analytical related with the physical elements.
-            var analieticals = analyticalElements.Where(a => physicalElement.AllAnalyticals.Contains(a.Item));
+            var analyticals = analyticalElements.Where(a => physicalElement.AllAnalyticals.Contains(a.Item));
             
 
-            foreach (var analytical in analieticals)
+            foreach (var analytical in analyticals)
             {
                 var rfs = rawForces.Where(rf => rf.Analytical == analytical.Item);                
                 
-                var items = rfs.Select(f => f.Ns).ToArray();
-                if (items.Length == 0) continue;
-                var minItem = items.Min();
-                var maxItem = items.Max();
+                var sections = rfs.Select(f => f.Ns).ToArray();
+                if (sections.Length == 0) continue;
+                var minSection = sections.Min();
+                var maxSection = sections.Max();
                 
                 // IMPORTANT
                 // Computing of the forces based in the analytical.
@@ -379,7 +379,7 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
                     f.PhysicalId = physicalElement.Id;
                     f.Physical = physicalElement.PhysicalElement;
                     f.AnalyticalId = analytical.Id;
-                    if (f.Ns == minItem)
+                    if (f.Ns == minSection)
                     {
                         f.StartEnd = "S";
                         f.Fy = f.Fy * -1;
@@ -387,7 +387,7 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
                         f.Node = analytical.NodeStart;
                         memberForces.Add(f);
                     }
-                    else if (f.Ns == maxItem)
+                    else if (f.Ns == maxSection)
                     {
                         f.StartEnd = "E";
                         f.Node = analytical.NodeEnd;

@@ -23,12 +23,12 @@ public class MemberForceIndex
     #region Methods
     public static IEnumerable<MemberForceInfo> Calculate(
         List<MemberForceInfo> rawMemberForces, 
-        PhysicalElementInfo physicalElements,
+        PhysicalElementInfo physicalElement,
         bool indexByGroup = false)
     {
         return Calculate(
             rawMemberForces, 
-            new List<PhysicalElementInfo> { physicalElements }, 
+            new List<PhysicalElementInfo> { physicalElement }, 
             indexByGroup
         );
     }

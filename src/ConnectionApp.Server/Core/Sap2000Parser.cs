@@ -245,7 +245,7 @@ namespace ConnectionApp.Server.Core
                     var dy = nodeEnd.Y - nodeStart.Y;
                     var dz = nodeEnd.Z - nodeStart.Z;
                     
-                    var identifier = DetermineElementType(Math.Round(dx, 2), Math.Round(dy, 2), Math.Round(dz, 2));
+                    var type = DetermineElementType(Math.Round(dx, 2), Math.Round(dy, 2), Math.Round(dz, 2));
 
                     physicalElements.Add(new PhysicalElementInfo
                     {
@@ -254,7 +254,7 @@ namespace ConnectionApp.Server.Core
                         Profile = analyticalElement.Profile,
                         Length = analyticalElement.Length,
                         Material = analyticalElement.Material,
-                        NamePhysical = identifier,
+                        NamePhysical = type,
                         StartAnalytical = analyticalElement.Item,
                         EndAnalytical = analyticalElement.Item,
                         AllAnalyticals = new List<int> { analyticalElement.Item },
@@ -283,15 +283,15 @@ namespace ConnectionApp.Server.Core
                             var releaseDic = rawReleases.FirstOrDefault(r => r.ContainsKey("Frame") && r["Frame"] == physicalElement.StartAnalytical.ToString());
                             if (releaseDic != null)
                             {
-                                bool allValuesYes = (releaseDic.ContainsKey("M2I") && releaseDic["M2I"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M3I") && releaseDic["M3I"] == "Yes");
+                                bool momentReleased = (releaseDic.ContainsKey("M2I") && releaseDic["M2I"] == "Yes") ||
+                                                      (releaseDic.ContainsKey("M3I") && releaseDic["M3I"] == "Yes");
 
-                                bool forceCoordinateYes = releaseDic.ContainsKey("PI") && releaseDic["PI"] == "Yes";
+                                bool axialReleased = releaseDic.ContainsKey("PI") && releaseDic["PI"] == "Yes";
 
-                                if (allValuesYes)
+                                if (momentReleased)
                                 {
                                     physicalElement.StartCondition = "P"; //Pinned
-                                    if (forceCoordinateYes)
+                                    if (axialReleased)
                                         physicalElement.StartCondition = "Pz";
                                 }
                             }
@@ -307,15 +307,15 @@ namespace ConnectionApp.Server.Core
                             var releaseDic = rawReleases.FirstOrDefault(r => r.ContainsKey("Frame") && r["Frame"] == physicalElement.EndAnalytical.ToString());
                             if (releaseDic != null)
                             {
-                                bool allValuesYes = (releaseDic.ContainsKey("M2J") && releaseDic["M2J"] == "Yes") ||
-                                                    (releaseDic.ContainsKey("M3J") && releaseDic["M3J"] == "Yes");
+                                bool momentReleased = (releaseDic.ContainsKey("M2J") && releaseDic["M2J"] == "Yes") ||
+                                                      (releaseDic.ContainsKey("M3J") && releaseDic["M3J"] == "Yes");
 
-                                bool forceCoordinateYes = releaseDic.ContainsKey("PJ") && releaseDic["PJ"] == "Yes";
+                                bool axialReleased = releaseDic.ContainsKey("PJ") && releaseDic["PJ"] == "Yes";
 
-                                if (allValuesYes)
+                                if (momentReleased)
                                 {
                                     physicalElement.EndCondition = "P"; //Pinned
-                                    if (forceCoordinateYes)
+                                    if (axialReleased)
                                         physicalElement.EndCondition = "Pz";
                                 }
                             }

@@ -230,9 +230,9 @@ namespace ConnectionApp.Server.Core
 
                 if (LoadCaseRanges.Length != 0)
                 {
-                    var fileredForces = FilterForces(rawForces);
+                    var filteredForces = FilterForces(rawForces);
                     rawForces.Clear();
-                    rawForces.AddRange(fileredForces);
+                    rawForces.AddRange(filteredForces);
                 }
             }
             catch (Exception ex)
@@ -244,7 +244,7 @@ namespace ConnectionApp.Server.Core
 
         private IEnumerable<MemberForceInfo> FilterForces(List<MemberForceInfo> forces)
         {
-            List<MemberForceInfo> fileredForces = new List<MemberForceInfo>();
+            List<MemberForceInfo> filteredForces = new List<MemberForceInfo>();
             foreach (var force in forces)
             {
                 foreach (var range in LoadCaseRanges)
@@ -252,12 +252,12 @@ namespace ConnectionApp.Server.Core
                     var val = ParseInt(force.LoadCase);
                     if (val > 0 && val >= range.Min && val <= range.Max)
                     {
-                        fileredForces.Add(force);
+                        filteredForces.Add(force);
                         break;
                     }
                 }
             }
-            return fileredForces;
+            return filteredForces;
         }
 
         public async override Task<List<AnalyticalElementInfo>> CreateAnalyticalElements()
@@ -290,16 +290,16 @@ namespace ConnectionApp.Server.Core
         {
             memberForces.Clear();
 
-            foreach (var phis in physicalElements)
+            foreach (var physical in physicalElements)
             {
-                foreach (var analyticalItem in phis.AllAnalyticals)
+                foreach (var analyticalItem in physical.AllAnalyticals)
                 {
                     var analytical = analyticalElements.Find(ae => ae.Item == analyticalItem) ?? throw new NullReferenceException();
                     var analyticalForces = rawForces.Where(rf => rf.Analytical == analytical.Item);
                     foreach (var item in analyticalForces)
                     {
-                        item.PhysicalId = phis.Id;
-                        item.Physical = phis.PhysicalElement;
+                        item.PhysicalId = physical.Id;
+                        item.Physical = physical.PhysicalElement;
                         item.AnalyticalId = analytical.Id;
                         item.Node = item.StartEnd == "S" ? analytical.NodeStart : analytical.NodeEnd;
                         memberForces.Add(item);

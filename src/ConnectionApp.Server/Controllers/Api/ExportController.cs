@@ -642,18 +642,18 @@ public class ExportController : BaseController<ExportController>
                 ),
                 physicalElementsResult.Select(physicalElement =>
                 {
-                    var mfSByPhysical = forcesByElement[physicalElement.Id];
+                    var physicalForces = forcesByElement[physicalElement.Id];
 
-                    var start = mfSByPhysical
+                    var start = physicalForces
                         .Where(f => f.StartEnd == "S")
                         .ToList();
 
-                    var end = mfSByPhysical
+                    var end = physicalForces
                         .Where(f => f.StartEnd == "E")
                         .ToList();
 
-                    string force1String = string.Join("_", start.Select(f => $"{f.N}_{f.Fy}_{f.Fz}_{f.Mx}_{f.My}_{f.Mz}"));
-                    string force2String = string.Join("_", end.Select(f => $"{f.N}_{f.Fy}_{f.Fz}_{f.Mx}_{f.My}_{f.Mz}"));
+                    string startForces = string.Join("_", start.Select(f => $"{f.N}_{f.Fy}_{f.Fz}_{f.Mx}_{f.My}_{f.Mz}"));
+                    string endForces = string.Join("_", end.Select(f => $"{f.N}_{f.Fy}_{f.Fz}_{f.Mx}_{f.My}_{f.Mz}"));
 
                     int primaryAnalyticalElementFr = physicalElement.StartAnalytical;
                     var anlStart = analyticalElementsResult.FirstOrDefault(g => g.Item == primaryAnalyticalElementFr);
@@ -741,8 +741,8 @@ public class ExportController : BaseController<ExportController>
                             new XElement("StartAnalytical", physicalElement.StartAnalytical),
                             new XElement("EndAnalytical", physicalElement.EndAnalytical),
                             new XElement("Group", group),
-                            new XElement("S", force1String),
-                            new XElement("E", force2String))
+                            new XElement("S", startForces),
+                            new XElement("E", endForces))
                     );
                 })
             )
