@@ -424,8 +424,7 @@ namespace ConnectionApp.Server.Core
 
         public virtual async Task<List<MemberForceInfo>> CreateMemberForces()
         {
-            var memberForces = await Task.FromResult(new List<MemberForceInfo>());
-            return memberForces;
+            return await Task.FromResult(new List<MemberForceInfo>());
         }
 
         protected virtual string DetermineElementType(double deltaX, double deltaY, double deltaZ)

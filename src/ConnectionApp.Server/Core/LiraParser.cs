@@ -231,8 +231,7 @@ public class LiraParser(string projectId, ILogger logger, IDataService dataServi
         {
             var angle = rawAngles.Find(ba => ba.Item == element.Item);
             
-            var rel = FindDicInListByKey(rawReleases,"Element",element.Item.ToString());
-            var releaseValues = rel ?? new Dictionary<string, string>();
+            var releaseValues = FindDicInListByKey(rawReleases,"Element",element.Item.ToString()) ?? new Dictionary<string, string>();
 
             analyticalElements.Add(new AnalyticalElementInfo
             {

@@ -44,7 +44,7 @@ public class ExportController : BaseController<ExportController>
                     string imagesPath = "images";
                     string language = "en";
 
-                    string templateFolderName = project.Software.ToString().ToLower();
+                    string templateFolderName = project.Software.ToLower();
 
                     // --- 3. Загружаем главный логотип ---
                     string logoPath = Path.Combine(Directory.GetCurrentDirectory(), resourceBasePath, imagesPath, "logo.png");
@@ -78,7 +78,7 @@ public class ExportController : BaseController<ExportController>
                     htmlContent = htmlContent.Replace("#CSS#", cssContent);
                     htmlContent = htmlContent.Replace("#DATE#", DateTime.Now.ToString());
                     htmlContent = htmlContent.Replace("#PROJECT_NAME#", project.Name);
-                    htmlContent = htmlContent.Replace("#SOFTWARE_NAME#", project.Software.ToString().ToUpper());
+                    htmlContent = htmlContent.Replace("#SOFTWARE_NAME#", project.Software.ToUpper());
                     htmlContent = htmlContent.Replace("#CLIENT_NAME#", project.Client);
                     htmlContent = htmlContent.Replace("#CREATED_AT#", project.CreatedAt.ToString());
                     htmlContent = htmlContent.Replace("#PROGRAM_SPECIFIC_CONTENT#", partialContent);
@@ -627,9 +627,7 @@ public class ExportController : BaseController<ExportController>
             }
         }).ToArray();
 
-        var resultTemporary = await Task.WhenAll(tasks);
-
-        var forcesByElement = resultTemporary.ToDictionary(x => x.Id, x => x.Forces);
+        var forcesByElement = (await Task.WhenAll(tasks)).ToDictionary(x => x.Id, x => x.Forces);
 
         XDocument xmlDocument = new XDocument(
             new XDeclaration("1.0", "utf-8", "yes"),
@@ -655,11 +653,9 @@ public class ExportController : BaseController<ExportController>
                     string startForces = string.Join("_", start.Select(f => $"{f.N}_{f.Fy}_{f.Fz}_{f.Mx}_{f.My}_{f.Mz}"));
                     string endForces = string.Join("_", end.Select(f => $"{f.N}_{f.Fy}_{f.Fz}_{f.Mx}_{f.My}_{f.Mz}"));
 
-                    int primaryAnalyticalElementFr = physicalElement.StartAnalytical;
-                    var anlStart = analyticalElementsResult.FirstOrDefault(g => g.Item == primaryAnalyticalElementFr);
+                    var anlStart = analyticalElementsResult.FirstOrDefault(g => g.Item == physicalElement.StartAnalytical);
 
-                    int primaryAnalyticalElementSec = physicalElement.EndAnalytical;
-                    var anlEnd = analyticalElementsResult.FirstOrDefault(g => g.Item == primaryAnalyticalElementSec);
+                    var anlEnd = analyticalElementsResult.FirstOrDefault(g => g.Item == physicalElement.EndAnalytical);
 
 
                     var firstGeometry = geometriesResult.FirstOrDefault(g => g.Node == anlStart?.NodeStart);

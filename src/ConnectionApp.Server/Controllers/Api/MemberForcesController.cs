@@ -8,10 +8,8 @@ namespace ConnectionApp.Server.Controllers.Api
     [Route("api/member-forces")]
     public class MemberForcesController : BaseController<MemberForcesController>
     {
-        private IServiceProvider _serviceProvider;
         public MemberForcesController(ILogger<MemberForcesController> logger, IDataService dataService, Microsoft.Extensions.Configuration.IConfiguration configuration, IServiceProvider serviceProvider) : base(logger, dataService, configuration, serviceProvider)
         {
-            _serviceProvider = serviceProvider;
         }
 
         private async Task<List<MemberForceInfo>> LoadOrGetFromCache(string projectId)
