@@ -31,12 +31,12 @@ public class ExportController : BaseController<ExportController>
         {
             using (var memoryStream = new MemoryStream())
             {
-                // --- 1. Загрузка данных проекта ---
+                // --- Загрузка данных проекта ---
                 using (var archive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
                 {
                     var project = await DataService.GetByIdAsync<ProjectInfo>(projectId);
 
-                    // --- 2. Определяем пути для ресурсов ---
+                    // --- Определяем пути для ресурсов ---
                     string resourceBasePath = "Assets/reports";
                     string cssFilePath = "report_templates/css/style.css";
                     string layoutsPath = "report_templates/layout";
@@ -46,11 +46,11 @@ public class ExportController : BaseController<ExportController>
 
                     string templateFolderName = project.Software.ToLower();
 
-                    // --- 3. Загружаем главный логотип ---
+                    // --- Загружаем главный логотип ---
                     string logoPath = Path.Combine(Directory.GetCurrentDirectory(), resourceBasePath, imagesPath, "logo.png");
                     byte[] imageData = System.IO.File.ReadAllBytes(logoPath);
 
-                    // --- 4. Загружаем шаблоны ---
+                    // --- Загружаем шаблоны ---
                     string masterLayoutPath = Path.Combine(
                         Directory.GetCurrentDirectory(),
                         resourceBasePath,
@@ -95,7 +95,7 @@ public class ExportController : BaseController<ExportController>
                         htmlContent = htmlContent.Replace($"#IMAGE_{i + 1:00}#", $"data:image/png;base64,{Convert.ToBase64String(imgData)}");
                     }
 
-                    // --- 4. Получаем данные ---
+                    // --- Получаем данные ---
                     List<PhysicalElementGroupInfo> groupsResult = new();
                     List<PhysicalElementInfo> physicalElementsResult = new();
                     List<AnalyticalElementInfo> analyticalElementsResult = new();
@@ -110,13 +110,13 @@ public class ExportController : BaseController<ExportController>
                             .ThenBy(g => int.TryParse(g.GroupName.Split('-').ElementAtOrDefault(1), out var number) ? number : 0).ToList();
                     });
 
-                    // --- Параллельная задача 2: Физические элементы ---
+                    // --- Параллельная задача: Физические элементы ---
                     var physicalElementsTask = Task.Run(async () =>
                     {
                         physicalElementsResult = (await DataService.GetByColumnValueAsync<PhysicalElementInfo>("project_id", projectId)).ToList();
                     });
 
-                    // --- Параллельная задача 3: Анал-е элементы ---
+                    // --- Параллельная задача: Анал-е элементы ---
                     var analyticalElementsTask = Task.Run(async () =>
                     {
                         analyticalElementsResult = (await DataService.GetByColumnValueAsync<AnalyticalElementInfo>("project_id", projectId)).ToList();
@@ -213,7 +213,7 @@ public class ExportController : BaseController<ExportController>
                     htmlContent = htmlContent.Replace("#MEMBER_FORCES_BY_GROUP_TABLE#", stringBuilder.ToString());
                     AddFileToArchive(archive, htmlContent, "project_report.html");
                 }
-                // --- 12. Отдаем архив ---
+                // --- Отдаем архив ---
                 memoryStream.Seek(0, SeekOrigin.Begin);
                 return File(memoryStream.ToArray(), "application/zip",$"project_{projectId}_{DateTime.Now.ToShortDateString()}.zip");
             }
@@ -322,7 +322,7 @@ public class ExportController : BaseController<ExportController>
             }
         }
 
-        // (2) Поиск записи в propSections по baseKey.
+        // Поиск записи в propSections по baseKey.
         var matchingDict = propSections
             .FirstOrDefault(d => d.ContainsKey("sect") &&
                                  d["sect"].Equals(baseKey, StringComparison.OrdinalIgnoreCase));
@@ -579,7 +579,7 @@ public class ExportController : BaseController<ExportController>
             project = await DataService.GetByIdAsync<ProjectInfo>(id);
         });
 
-        // --- Параллельная задача 1: Группы ---
+        // --- Параллельная задача: Группы ---
         var groupsTask = Task.Run(async () =>
         {
             var dbGroups = await DataService.GetByColumnValueAsync<PhysicalElementGroupInfo>("project_id", id);
@@ -588,19 +588,19 @@ public class ExportController : BaseController<ExportController>
                 .ThenBy(g => int.TryParse(g.GroupName.Split('-').ElementAtOrDefault(1), out var number) ? number : 0).ToList();
         });
 
-        // --- Параллельная задача 2: Физические элементы ---
+        // --- Параллельная задача: Физические элементы ---
         var physicalElementsTask = Task.Run(async () =>
         {
             physicalElementsResult = (await DataService.GetByColumnValueAsync<PhysicalElementInfo>("project_id", id)).ToList();
         });
 
-        // --- Параллельная задача 3: Анал-е элементы ---
+        // --- Параллельная задача: Анал-е элементы ---
         var analyticalElementsTask = Task.Run(async () =>
         {
             analyticalElementsResult = (await DataService.GetByColumnValueAsync<AnalyticalElementInfo>("project_id", id)).ToList();
         });
 
-        // --- Параллельная задача 4: Геометрия ---
+        // --- Параллельная задача: Геометрия ---
         var geometriesTask = Task.Run(async () =>
         {
             geometriesResult = (await DataService.GetByColumnValueAsync<GeometryInfo>("project_id", id)).ToList();
