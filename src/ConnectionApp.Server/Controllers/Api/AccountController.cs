@@ -76,7 +76,7 @@ namespace ConnectionApp.Server.Controllers.Api
                     UserName = model.Username ?? string.Empty,
                     Email = model.Email ?? string.Empty,
                     PhoneNumber = string.Empty,
-                    LockoutEnd = new DateTimeOffset?(new DateTimeOffset()),
+                    LockoutEnd = new DateTimeOffset(),
                     LockoutEnabled = true
                 };
                 user.NormalizedUserName = !string.IsNullOrEmpty(user.UserName) ? user.UserName.ToUpperInvariant() : string.Empty;
